@@ -1,0 +1,7 @@
+/*
+ * Callback reporting only whether updating the service locations succeeded.
+ */
+namespace SMSEasyType.Client.BL
+{
+    public delegate void UpdateServiceLocationsComplete(bool a_Success);
+}

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using SMSEasyType.Client.BL;
 using Microsoft.Phone.Tasks;
@@ -40,24 +38,24 @@ namespace SMS_Easy_Type
          {
          switch (a_NetworkAndServiceCheckerStatus)
             {
-            case NetworkAndServiceCheckerStatus.RequirementFullfilled:
+            case NetworkAndServiceCheckerStatus.Success:
                ChecksFinished();
                break;
 
-            case NetworkAndServiceCheckerStatus.NoForm:
+            case NetworkAndServiceCheckerStatus.FormOpenHintRequired:
                StackPanelOpenFormHint.Visibility = Visibility.Visible;
                break;
 
-            case NetworkAndServiceCheckerStatus.ResendRecovery:
+            case NetworkAndServiceCheckerStatus.SendEmailRequired:
                ButtonResendEmailClick(null, null);
                break;
 
-            case NetworkAndServiceCheckerStatus.CloseApp:
+            case NetworkAndServiceCheckerStatus.NoNetwork:
                Game game = new Game();
                game.Exit();
                break;
 
-            case NetworkAndServiceCheckerStatus.LicenseExpired:
+            case NetworkAndServiceCheckerStatus.TrialExpired:
                MarketplaceDetailTask marketplaceDetailTask = new MarketplaceDetailTask();
                marketplaceDetailTask.ContentIdentifier = MarketplaceAppId;
                marketplaceDetailTask.ContentType = MarketplaceContentType.Applications;

@@ -4,10 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
-using Microsoft.Phone.Net.NetworkInformation;
 using SMS_Easy_Type.SmsEasyTypeServiceReference;
 using SMSEasyType.Client.BL;
 using Microsoft.Phone.Tasks;
@@ -246,6 +243,7 @@ namespace SMS_Easy_Type
 
       private void ComposeSms()
          {
+         _IgnoreResponse = true;
          ProgressBar.Visibility = Visibility.Collapsed;
 
          SmsComposeTask smsComposeTask = new SmsComposeTask();

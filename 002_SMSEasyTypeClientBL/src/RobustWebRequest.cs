@@ -259,7 +259,7 @@ namespace SMSEasyType.Client.BL
 
         private void UpdateServiceLocationsComplete(bool a_Success)
         {
-            if (a_Success)
+            if (a_Success && _ServiceLocationRedetect)
             {
                 _RootUrl = ServiceLocation.Current;
                 BuildUri();

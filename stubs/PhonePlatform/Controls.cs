@@ -68,8 +68,6 @@ namespace System.Windows.Controls
     public class TextBox : Control
     {
         public string Text { get; set; }
-
-        public TextWrapping TextWrapping { get; set; }
     }
 
     public class Button : ContentControl
@@ -131,7 +129,6 @@ namespace System.Windows.Controls
 
     public class ProgressBar : Control
     {
-        public bool IsIndeterminate { get; set; }
     }
 
     public class SelectionChangedEventArgs : RoutedEventArgs

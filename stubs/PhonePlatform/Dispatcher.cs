@@ -26,11 +26,6 @@ namespace System.Windows.Threading
 
         public static Dispatcher Current { get; private set; }
 
-        public bool HasStopped
-        {
-            get { return _Stopped; }
-        }
-
         /// <summary>
         /// Queues an action onto the UI thread
         /// </summary>

@@ -94,7 +94,14 @@ namespace SMSEasyType.Tests
             {
                 var l_Url = Location + "SmsForm.aspx?guid=" + a_Account.Guid + "&ticks=" + a_Account.Ticks;
                 l_WebClient.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                var l_Ignored = a_Post == null ? l_WebClient.DownloadString(l_Url) : l_WebClient.UploadString(l_Url, a_Post);
+                if (a_Post == null)
+                {
+                    l_WebClient.DownloadString(l_Url);
+                }
+                else
+                {
+                    l_WebClient.UploadString(l_Url, a_Post);
+                }
             }
         }
 

@@ -65,7 +65,7 @@ namespace SMS_Easy_Type
 
       private void WebClientDownloadStringCompleted(object sender, DownloadStringCompletedEventArgs a_DownloadStringCompletedEventArgs)
          {
-         if (_IgnoreResponse)
+         if (_IgnoreResponse || sender != _WebClient)
             {
             return;
             }
@@ -129,8 +129,8 @@ namespace SMS_Easy_Type
 
          int len = smsTextResponse.Text.Length;
 
-         int smsCount = 1;
-         int currentCharCount = 0;
+         int smsCount = g_CharactersPerSms.Length;
+         int currentCharCount = g_CharactersPerSms[g_CharactersPerSms.Length - 1];
          for (int i = 0; i < g_CharactersPerSms.Length; i++)
             {
             int characterCount = g_CharactersPerSms[i];
@@ -215,28 +215,35 @@ namespace SMS_Easy_Type
          HttpWebRequest httpWebRequest = a_IAsyncResult.AsyncState as HttpWebRequest;
          if (httpWebRequest != null)
             {
-            using (Stream postStream = httpWebRequest.EndGetRequestStream(a_IAsyncResult))
+            try
                {
-               AppStorageData appStorageData = new AppStorageData();
-               AppStorageData appStorageData2 = new AppStorageData();
-
-               SaveSmsRequest saveSmsRequest = new SaveSmsRequest { Email = appStorageData.Email, PhoneNumber = _CurrentPhoneNumber, SmsText = _CurrentSms };
-
-               if (appStorageData2.SaveSmsOnServer == false)
+               using (Stream postStream = httpWebRequest.EndGetRequestStream(a_IAsyncResult))
                   {
-                  saveSmsRequest.SmsText = "";
-                  }
-               if (appStorageData2.SaveNumberOnServer == false)
-                  {
-                  saveSmsRequest.PhoneNumber = "";
-                  }
+                  AppStorageData appStorageData = new AppStorageData();
+                  AppStorageData appStorageData2 = new AppStorageData();
 
-               string saveSmsRequestString = XmlSerializeHelperSl.Serialize<SaveSmsRequest>(saveSmsRequest);
-               var bytes = String2Utf8Bytes(saveSmsRequestString);
-               postStream.Write(bytes, 0, bytes.Length);
-               postStream.Flush();
+                  SaveSmsRequest saveSmsRequest = new SaveSmsRequest { Email = appStorageData.Email, PhoneNumber = _CurrentPhoneNumber, SmsText = _CurrentSms };
+
+                  if (appStorageData2.SaveSmsOnServer == false)
+                     {
+                     saveSmsRequest.SmsText = "";
+                     }
+                  if (appStorageData2.SaveNumberOnServer == false)
+                     {
+                     saveSmsRequest.PhoneNumber = "";
+                     }
+
+                  string saveSmsRequestString = XmlSerializeHelperSl.Serialize<SaveSmsRequest>(saveSmsRequest);
+                  var bytes = String2Utf8Bytes(saveSmsRequestString);
+                  postStream.Write(bytes, 0, bytes.Length);
+                  postStream.Flush();
+                  }
+               httpWebRequest.BeginGetResponse(HttpWebRequestCallback, httpWebRequest);
                }
-            httpWebRequest.BeginGetResponse(HttpWebRequestCallback, httpWebRequest);
+            catch (Exception)
+               {
+               // the SMS is composed even when it cannot be saved
+               }
             }
          Dispatcher.BeginInvoke(ComposeSms);
          }
@@ -269,12 +276,19 @@ namespace SMS_Easy_Type
 
       private void HttpWebRequestCallback(IAsyncResult result)
          {
-         var httpWebRequest = result.AsyncState as HttpWebRequest;
-         var httpWebResponse = httpWebRequest.EndGetResponse(result);
-         var responseStream = httpWebResponse.GetResponseStream();
-         using (var streamReader = new StreamReader(responseStream))
+         try
             {
-            var message = streamReader.ReadToEnd();
+            var httpWebRequest = result.AsyncState as HttpWebRequest;
+            var httpWebResponse = httpWebRequest.EndGetResponse(result);
+            var responseStream = httpWebResponse.GetResponseStream();
+            using (var streamReader = new StreamReader(responseStream))
+               {
+               var message = streamReader.ReadToEnd();
+               }
+            }
+         catch (Exception)
+            {
+            // the SMS is composed even when it cannot be saved
             }
          }
 

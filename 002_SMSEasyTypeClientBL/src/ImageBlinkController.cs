@@ -113,7 +113,11 @@ namespace SMSEasyType.Client.BL
         {
             _Dispatcher.BeginInvoke(() =>
                                         {
-                                            _Image.Opacity = _BlinkCounter %2;
+                                            // a blink that comes after Success or Fail leaves the status image as it is
+                                            if (_TimerBlink != null)
+                                            {
+                                                _Image.Opacity = _BlinkCounter %2;
+                                            }
                                         });
             _BlinkCounter++;
         }

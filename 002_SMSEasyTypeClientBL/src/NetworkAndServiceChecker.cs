@@ -26,6 +26,7 @@ namespace SMSEasyType.Client.BL
     private bool _IsLightVersion;
     private bool? _ServiceAccess;
     private bool? _FormOpen;
+    private bool _NetworkError;
     private Thread _CheckThread;
     private bool _ThreadRunning;
     private readonly Dispatcher _Dispatcher;
@@ -51,6 +52,7 @@ namespace SMSEasyType.Client.BL
         _ImageBlinkFormOpen.Reset();
         _FormOpen = null;
         _ServiceAccess = null;
+        _NetworkError = false;
         _ServiceLocationValid = null;
         _CheckThread = new Thread(CheckThread);
         _CheckThread.Start();
@@ -97,6 +99,11 @@ namespace SMSEasyType.Client.BL
       }
 
       bool serviceAccess = CheckServiceAccess();
+      if (!serviceAccess && _NetworkError)
+      {
+        _ThreadRunning = false;
+        return;
+      }
       if (!serviceAccess)
       {
         ShowMessage("SMS Easy Type Service cannot validate your access key anymore. After clicking OK, you can register again (at no cost).");
@@ -200,6 +207,8 @@ namespace SMSEasyType.Client.BL
       {
         a_RobustWebRequestInfo.ShowErrorMessage();
         StatusCallback(NetworkAndServiceCheckerStatus.NetworkError);
+        _NetworkError = true;
+        _ServiceAccess = false;
         return;
       }
 
@@ -208,6 +217,8 @@ namespace SMSEasyType.Client.BL
       {
         MessageBox.Show("Communication to SMS Service is currently malfunctioning. Please make sure that you have a full working internet connection. Close the app first and try again.");
         StatusCallback(NetworkAndServiceCheckerStatus.NetworkError);
+        _NetworkError = true;
+        _ServiceAccess = false;
         return;
       }
       ServiceAccessResponse serviceAccessResponse = XmlSerializeHelperSl.Deserialize<ServiceAccessResponse>(result); 
@@ -246,8 +257,8 @@ namespace SMSEasyType.Client.BL
         if (killCounter == 200)
           StatusCallback(NetworkAndServiceCheckerStatus.FormOpenHintRequired);
       }
-      _ImageBlinkFormOpen.Success();
-      return true;
+      _ImageBlinkFormOpen.SetStatus(_FormOpen.GetValueOrDefault());
+      return (bool)_FormOpen;
     }
 
     private void RequestFormStatus()
@@ -268,6 +279,7 @@ namespace SMSEasyType.Client.BL
       {
         a_RobustWebRequestInfo.ShowErrorMessage();
         StatusCallback(NetworkAndServiceCheckerStatus.NetworkError);
+        _FormOpen = false;
         return;
       }
       string result = a_RobustWebRequestInfo.Result;

@@ -174,7 +174,7 @@ namespace SMSEasyType.Client.BL
             _EmailComposeTask = new EmailComposeTask
             {
                 To = appStorageData.Email,
-                Subject = "SMS Easy Type Light",
+                Subject = _IsLight ? "SMS Easy Type Light" : "SMS Easy Type",
                 Body = emailBody
             };
             // Success is reported as soon as the compose dialog is opened. Whether the user

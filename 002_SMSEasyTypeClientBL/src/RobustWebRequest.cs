@@ -151,7 +151,7 @@ namespace SMSEasyType.Client.BL
             _UrlPart = a_UrlPart;
             _QueryParameterList = a_QueryParameterList;
 
-            if (!_RootUrl.ToLower().StartsWith("http"))
+            if (_RootUrl == null || !_RootUrl.ToLower().StartsWith("http"))
             {
                 // No Server Location present
                 _ServiceLocationRedetect = true;
@@ -219,6 +219,7 @@ namespace SMSEasyType.Client.BL
                 }
                 else
                 {
+                    l_RobustWebRequestResult.NumRetries = _NumRetries;
                     var l_WebException = a_DownloadStringCompletedEventArgs.Error as WebException;
 
                     if (l_WebException != null)
@@ -265,6 +266,17 @@ namespace SMSEasyType.Client.BL
                 BuildUri();
             }
 
+            if (_Uri == null)
+            {
+                // No service location detected: nothing to download from
+                if (_RobustWebRequestComplete != null)
+                {
+                    _RobustWebRequestComplete(new RobustWebRequestResult { Duration = DateTime.Now - _TimeStart, NumRetries = _NumRetries, RobustWebRequestError = new RobustWebRequestError { Message = "Service location could not be detected." } });
+                }
+
+                return;
+            }
+
             if (_WebClient == null)
             {
                 _WebClient = new WebClient();
@@ -291,7 +303,7 @@ namespace SMSEasyType.Client.BL
                 var l_Buffer = new byte[a_WebException.Response.ContentLength];
                 using (var l_Stream = a_WebException.Response.GetResponseStream())
                 {
-                    l_Stream.Read(l_Buffer, 0, l_Buffer.Length);
+                    l_Stream.ReadAtLeast(l_Buffer, l_Buffer.Length, false);
                 }
 
                 var l_RawResult = Encoding.UTF8.GetString(l_Buffer, 0, l_Buffer.Length);

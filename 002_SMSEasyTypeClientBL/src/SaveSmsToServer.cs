@@ -45,35 +45,45 @@ namespace SMSEasyType.Client.BL
 
         private void HttpWebRequestRequestCallback(IAsyncResult a_IAsyncResult)
         {
-            var l_HttpWebRequest = a_IAsyncResult.AsyncState as HttpWebRequest;
-            if (l_HttpWebRequest != null)
+            try
             {
-                using (var l_Stream = l_HttpWebRequest.EndGetRequestStream(a_IAsyncResult))
+                var l_HttpWebRequest = a_IAsyncResult.AsyncState as HttpWebRequest;
+                if (l_HttpWebRequest != null)
                 {
-                    var l_AppStorageData = new AppStorageData();
-                    var l_AppStorageData2 = new AppStorageData();
-                    var l_SaveSmsRequest = new SaveSmsRequest { Email = l_AppStorageData.Email, PhoneNumber = _PhoneNumbers, SmsText = _SmsText };
-
-                    if (l_AppStorageData2.SaveSmsOnServer == false)
+                    using (var l_Stream = l_HttpWebRequest.EndGetRequestStream(a_IAsyncResult))
                     {
-                        l_SaveSmsRequest.SmsText = string.Empty;    
-                    }
+                        var l_AppStorageData = new AppStorageData();
+                        var l_AppStorageData2 = new AppStorageData();
+                        var l_SaveSmsRequest = new SaveSmsRequest { Email = l_AppStorageData.Email, PhoneNumber = _PhoneNumbers, SmsText = _SmsText };
 
-                    if (l_AppStorageData2.SaveNumberOnServer == false)
-                    {
-                        l_SaveSmsRequest.PhoneNumber = string.Empty;    
-                    }
+                        if (l_AppStorageData2.SaveSmsOnServer == false)
+                        {
+                            l_SaveSmsRequest.SmsText = string.Empty;    
+                        }
 
-                    var l_Xml = XmlSerializeHelperSl.Serialize<SaveSmsRequest>(l_SaveSmsRequest);
+                        if (l_AppStorageData2.SaveNumberOnServer == false)
+                        {
+                            l_SaveSmsRequest.PhoneNumber = string.Empty;    
+                        }
+
+                        var l_Xml = XmlSerializeHelperSl.Serialize<SaveSmsRequest>(l_SaveSmsRequest);
 
                
-                    var l_DataArray = String2Utf8Bytes(l_Xml);
+                        var l_DataArray = String2Utf8Bytes(l_Xml);
 
-                    l_Stream.Write(l_DataArray, 0, l_DataArray.Length);
-                    l_Stream.Flush();
+                        l_Stream.Write(l_DataArray, 0, l_DataArray.Length);
+                        l_Stream.Flush();
+                    }
+
+                    l_HttpWebRequest.BeginGetResponse(HttpWebRequestCallback, l_HttpWebRequest);
                 }
-
-                l_HttpWebRequest.BeginGetResponse(HttpWebRequestCallback, l_HttpWebRequest);
+            }
+            catch (Exception)
+            {
+                if (_SaveSmsToServerCallback != null)
+                {
+                    _SaveSmsToServerCallback.Invoke(false, null, null);
+                }
             }
         }
 

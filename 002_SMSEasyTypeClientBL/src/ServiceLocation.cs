@@ -57,7 +57,7 @@ namespace SMSEasyType.Client.BL
             count++;
           }
         }
-        if (ServiceLocationCandidates.ServiceLocationSecure.ToLower().StartsWith("http"))
+        if (ServiceLocationCandidates.ServiceLocationSecure != null && ServiceLocationCandidates.ServiceLocationSecure.ToLower().StartsWith("http"))
         {
           if (!oldSecureUnavailable)
           {

@@ -97,7 +97,7 @@ namespace SMSEasyType.Client.BL
 
         private void WebClientDownloadStringCompleted(object sender, DownloadStringCompletedEventArgs a_DownloadStringCompletedEventArgs)
         {
-            if (_IgnoreResponse)
+            if (_IgnoreResponse || sender != _WebClient)
             {
                 return;
             }
@@ -147,8 +147,8 @@ namespace SMSEasyType.Client.BL
 
 
             var l_Length = l_SmsTextResponse.Text.Length;
-            var l_Sms = 1;
-            var l_MaxChars = 0;
+            var l_Sms = _CharactersPerSms.Length;
+            var l_MaxChars = _CharactersPerSms[_CharactersPerSms.Length - 1];
 
             for (var l_Index = 0; l_Index < _CharactersPerSms.Length; l_Index++)
             {

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 using SMSEasyType.Client.BL;
 using WebService;
 using Xunit;
@@ -53,6 +55,36 @@ namespace SMSEasyType.Tests
             }
 
             Assert.Contains("Trial mode. You have 5 SMS left.", Screen);
+        }
+
+        [Fact]
+        public void ARequestThatFailsCrossesItsCheckAndEndsTheChecks()
+        {
+            var l_Account = Registered();
+            using (var l_Run = new PhoneRun())
+            {
+                var l_Page = l_Run.WaitForPage("MainPage");
+                WaitUntil(() => Screen.Contains("Trial mode."));
+                lock (Service.Accounts)
+                {
+                    // the service no longer knows the key: the form status is refused
+                    l_Account.Guid = "withdrawn";
+                }
+
+                WaitUntil(() => Shows(l_Run, l_Page, "ImageFormOpen") == "cross.png");
+            }
+
+            AppStorageData.ServiceLocationCandidates = new ServiceLocationCandidates { ServiceLocationSecure = "http://127.0.0.1:" + FreePort() + "/SmsEasyType/" };
+            WithProxyDown(() =>
+                              {
+                                  using (var l_Run = new PhoneRun())
+                                  {
+                                      var l_Page = l_Run.WaitForPage("MainPage");
+                                      WaitUntil(() => Shows(l_Run, l_Page, "ImageServiceAccess") == "cross.png", 90);
+                                  }
+                              });
+
+            Assert.DoesNotContain("cannot validate your access key", Screen);
         }
 
         [Fact]
@@ -133,6 +165,30 @@ namespace SMSEasyType.Tests
         }
 
         [Fact]
+        public void TypeSmsPageLoadedAgainPollsOnce()
+        {
+            var l_Account = Registered();
+            Form(l_Account);
+            using (var l_Run = new PhoneRun())
+            {
+                var l_Page = l_Run.WaitForPage("TypeSmsPage");
+                l_Run.Touch("tap ButtonSendSms");
+                WaitUntil(() => Screen.Contains("Phone number chooser"));
+                l_Run.Touch("+4933");
+                l_Run.WaitForPage("AfterSmsSend");
+                l_Run.Touch("back");
+                WaitUntil(() => l_Run.Page == l_Page);
+                Form(l_Account, "action=close");
+                WaitUntil(() => Screen.Contains("the form was closed in the meantime"));
+                l_Run.Touch("cancel");
+                var l_MainPage = l_Run.WaitForPage("MainPage");
+                WaitUntil(() => l_Run.Read<StackPanel, Visibility>(l_MainPage, "StackPanelOpenFormHint", a_Panel => a_Panel.Visibility) == Visibility.Visible);
+            }
+
+            Assert.Single(Regex.Matches(Screen, "the form was closed in the meantime"));
+        }
+
+        [Fact]
         public void FiveSmsInADayEndTheTrial()
         {
             var l_Account = Registered();
@@ -150,6 +206,14 @@ namespace SMSEasyType.Tests
 
             Assert.Contains("Trial mode expired.", Screen);
             Assert.Contains("Marketplace details: Applications", Screen);
+        }
+
+        /// <summary>
+        /// The file of the status image's source
+        /// </summary>
+        private static string Shows(PhoneRun a_Run, FrameworkElement a_Page, string a_Image)
+        {
+            return a_Run.Read<Image, string>(a_Page, a_Image, a_Element => a_Element.Source == null ? null : System.IO.Path.GetFileName(((BitmapImage)a_Element.Source).UriSource.ToString()));
         }
 
         private static SavedSms Saved(Account a_Account)

@@ -105,6 +105,23 @@ namespace SMSEasyType.Tests
             }
         }
 
+        /// <summary>
+        /// Runs a_Action while requests through the proxy setting (the service's fixed root) fail
+        /// </summary>
+        protected static void WithProxyDown(Action a_Action)
+        {
+            var l_Proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort(), true);
+            try
+            {
+                a_Action();
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = l_Proxy;
+            }
+        }
+
         protected static void WaitUntil(Func<bool> a_Condition, int a_Seconds = 30)
         {
             var l_End = DateTime.UtcNow.AddSeconds(a_Seconds);

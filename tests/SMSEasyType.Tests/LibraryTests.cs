@@ -39,15 +39,22 @@ namespace SMSEasyType.Tests
         [Fact]
         public void RobustWebRequestReportsAFailureWithItsMessageAfterItsRetries()
         {
-            Registered();
+            var l_NoLocation = new TaskCompletionSource<RobustWebRequestResult>();
             var l_Done = new TaskCompletionSource<RobustWebRequestResult>();
-            new RobustWebRequest("http://127.0.0.1:" + FreePort() + "/").DownloadString(l_Done.SetResult, "Ping.aspx");
+            WithProxyDown(() =>
+                              {
+                                  // no location stored, and none can be detected
+                                  new RobustWebRequest().DownloadString(l_NoLocation.SetResult, "Ping.aspx");
+                                  new RobustWebRequest("http://127.0.0.1:" + FreePort() + "/").DownloadString(l_Done.SetResult, "Ping.aspx");
+                                  Assert.True(l_Done.Task.Wait(60000) && l_NoLocation.Task.Wait(60000));
+                              });
 
-            Assert.True(l_Done.Task.Wait(60000));
             Assert.False(l_Done.Task.Result.Success);
             Assert.True(l_Done.Task.Result.Duration >= TimeSpan.FromSeconds(9));
             l_Done.Task.Result.ShowErrorMessage();
             Assert.Matches("MessageBox: Communication Error: .+", Screen);
+            Assert.False(l_NoLocation.Task.Result.Success);
+            Assert.NotNull(l_NoLocation.Task.Result.RobustWebRequestError);
         }
 
         [Fact]

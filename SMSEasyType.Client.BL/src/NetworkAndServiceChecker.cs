@@ -166,7 +166,7 @@ namespace SMSEasyType.Client.BL
       _ServiceLocationValid = a_Success;
     }
 
-    private RobustWebRequest _WebClientServiceAccess;
+    private RobustWebRequest _RobustWebRequestServiceAccess;
     private string _LastMessage;
 
     private bool CheckServiceAccess()
@@ -174,7 +174,7 @@ namespace SMSEasyType.Client.BL
       AppStorageData appStorageData = new AppStorageData();
 
       _ImageBlinkServiceAccess.Start();
-      _WebClientServiceAccess = new RobustWebRequest();
+      _RobustWebRequestServiceAccess = new RobustWebRequest();
       string isTrial = (LicenseInfo.IsTrial() || _IsLightVersion).ToString();
       List<QueryParameter> parameters = new List<QueryParameter>
         {
@@ -185,7 +185,7 @@ namespace SMSEasyType.Client.BL
           new QueryParameter() {Name = "trial", Value = isTrial},
           new QueryParameter() {Name = "light", Value = _IsLightVersion.ToString()},
         };
-      _WebClientServiceAccess.DownloadString(RobustWebRequestServiceAccessComplete, "Access.aspx", parameters);
+      _RobustWebRequestServiceAccess.DownloadString(RobustWebRequestServiceAccessComplete, "Access.aspx", parameters);
       while (_ServiceAccess == null)
         Thread.Sleep(10);
       _ImageBlinkServiceAccess.SetStatus(_ServiceAccess.GetValueOrDefault());
@@ -270,10 +270,10 @@ namespace SMSEasyType.Client.BL
           new QueryParameter() {Name = "guid", Value = appStorageData.Guid},
           new QueryParameter() {Name = "ticks", Value = appStorageData.Ticks.ToString()},
         };
-      _RobustWebRequestFormStatus.DownloadString(RobustWebRequesFormStatusComplete, "FormStatus.aspx", parameters);
+      _RobustWebRequestFormStatus.DownloadString(RobustWebRequestFormStatusComplete, "FormStatus.aspx", parameters);
     }
 
-    private void RobustWebRequesFormStatusComplete(RobustWebRequestResult a_RobustWebRequestInfo)
+    private void RobustWebRequestFormStatusComplete(RobustWebRequestResult a_RobustWebRequestInfo)
     {
       if (!a_RobustWebRequestInfo.Success)
       {

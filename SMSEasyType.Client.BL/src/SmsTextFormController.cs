@@ -167,18 +167,18 @@ namespace SMSEasyType.Client.BL
             {
                 if (l_SmsTextResponse.PhoneNumbers.Length > 0)
                 {
-                    var l_SteteTemp = string.Empty;
+                    var l_PhoneNumbers = string.Empty;
                     foreach (var l_Item in l_SmsTextResponse.PhoneNumbers)
                     {
-                        if (l_SteteTemp.Length > 0)
+                        if (l_PhoneNumbers.Length > 0)
                         {
-                            l_SteteTemp += ";";
+                            l_PhoneNumbers += ";";
                         }
 
-                        l_SteteTemp += l_Item;
+                        l_PhoneNumbers += l_Item;
                     }
 
-                    _CurrentPhoneNumber = l_SteteTemp;
+                    _CurrentPhoneNumber = l_PhoneNumbers;
                     StatusCallback(SmsTextFormStatus.SendSmsToGivenNumber, _CurrentSms, _CurrentPhoneNumber);
                 }
                 else

@@ -117,8 +117,8 @@ namespace SMS_Easy_Type
             {
             foreach (string line in lines)
                {
-               var textBox = new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap, FontSize = 30 };
-               StackPanelText.Children.Add(textBox);
+               var textBlock = new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap, FontSize = 30 };
+               StackPanelText.Children.Add(textBlock);
                }
             }
 

@@ -195,10 +195,8 @@ namespace SMSEasyType.Client.BL
     private static string GetVersionNumber()
     {
       Assembly assembly = Assembly.GetExecutingAssembly();
-      string assemblyFullName = assembly.FullName;
-      string[] parts = assemblyFullName.Split(',');
-      string version = parts[1].Split('=')[1];
-      return version;
+      string[] parts = assembly.FullName.Split(',');
+      return parts[1].Split('=')[1];
     }
 
     private void RobustWebRequestServiceAccessComplete(RobustWebRequestResult a_RobustWebRequestInfo)

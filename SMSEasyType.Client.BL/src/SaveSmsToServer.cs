@@ -53,15 +53,14 @@ namespace SMSEasyType.Client.BL
                     using (var l_Stream = l_HttpWebRequest.EndGetRequestStream(a_IAsyncResult))
                     {
                         var l_AppStorageData = new AppStorageData();
-                        var l_AppStorageData2 = new AppStorageData();
                         var l_SaveSmsRequest = new SaveSmsRequest { Email = l_AppStorageData.Email, PhoneNumber = _PhoneNumbers, SmsText = _SmsText };
 
-                        if (l_AppStorageData2.SaveSmsOnServer == false)
+                        if (l_AppStorageData.SaveSmsOnServer == false)
                         {
                             l_SaveSmsRequest.SmsText = string.Empty;    
                         }
 
-                        if (l_AppStorageData2.SaveNumberOnServer == false)
+                        if (l_AppStorageData.SaveNumberOnServer == false)
                         {
                             l_SaveSmsRequest.PhoneNumber = string.Empty;    
                         }

@@ -130,7 +130,6 @@ namespace SMSEasyType.Client.BL
             _CurrentSms = l_SmsTextResponse.Text;
             _LastTicks = l_SmsTextResponse.TimestampTicks;
 
-            _CurrentSms = l_SmsTextResponse.Text;
             _StackPanel.Children.Clear();
 
             string[] l_Lines = _CurrentSms.Split('\n');

@@ -109,7 +109,6 @@ namespace SMS_Easy_Type
          _CurrentSms = smsTextResponse.Text;
          _LastTicks = smsTextResponse.TimestampTicks;
 
-         _CurrentSms = smsTextResponse.Text;
          StackPanelText.Children.Clear();
 
          string[] lines = _CurrentSms.Split(new char[] { '\n' });
@@ -206,8 +205,7 @@ namespace SMS_Easy_Type
 
       private static byte[] String2Utf8Bytes(string a_String)
          {
-         byte[] inputBytes = Encoding.UTF8.GetBytes(a_String);
-         return inputBytes;
+         return Encoding.UTF8.GetBytes(a_String);
          }
 
       private void HttpWebRequestRequestCallback(IAsyncResult a_IAsyncResult)
@@ -220,15 +218,14 @@ namespace SMS_Easy_Type
                using (Stream postStream = httpWebRequest.EndGetRequestStream(a_IAsyncResult))
                   {
                   AppStorageData appStorageData = new AppStorageData();
-                  AppStorageData appStorageData2 = new AppStorageData();
 
                   SaveSmsRequest saveSmsRequest = new SaveSmsRequest { Email = appStorageData.Email, PhoneNumber = _CurrentPhoneNumber, SmsText = _CurrentSms };
 
-                  if (appStorageData2.SaveSmsOnServer == false)
+                  if (appStorageData.SaveSmsOnServer == false)
                      {
                      saveSmsRequest.SmsText = "";
                      }
-                  if (appStorageData2.SaveNumberOnServer == false)
+                  if (appStorageData.SaveNumberOnServer == false)
                      {
                      saveSmsRequest.PhoneNumber = "";
                      }
